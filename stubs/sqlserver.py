@@ -12,8 +12,8 @@ def b_varchar(text):
     return bytes([len(text)]) + text.encode('utf-16-le')
 
 
-def done(status=0, count=0):
-    return struct.pack('<BHHQ', 0xFE, status, 0, count)
+def done(status=0, count=0, token=0xFE):
+    return struct.pack('<BHHQ', token, status, 0, count)
 
 
 class Reader:
@@ -38,13 +38,15 @@ class Reader:
             return None if size == 0xFFFF else self.text(size // 2)
         self.take(1)
         raw = self.take(self.unpack('B'))
-        if kind == 0x6F and raw:
+        if kind not in (0x26, 0x68, 0x6F):
+            raise ValueError('Unsupported parameter type 0x%02X' % kind)
+        if not raw:
+            return None
+        if kind == 0x6F:
             days, ticks = struct.unpack('<iI', raw)
             when = datetime.datetime(1900, 1, 1) + datetime.timedelta(days=days, seconds=ticks // 300)
             return when.strftime('%Y-%m-%d %H:%M:%S')
-        if kind in (0x26, 0x68):
-            return int.from_bytes(raw, 'little', signed=True) if raw else None
-        raise ValueError('Unsupported parameter type 0x%02X' % kind)
+        return int.from_bytes(raw, 'little', signed=True)
 
 
 def rows(cursor):
@@ -58,9 +60,11 @@ def rows(cursor):
         for value, number in zip(row, numeric):
             if value is None:
                 out += b'\x00' if number else b'\xFF\xFF'
+            elif number:
+                out += b'\x08' + struct.pack('<q', value)
             else:
                 text = str(value).encode('utf-16-le')
-                out += b'\x08' + struct.pack('<q', value) if number else struct.pack('<H', len(text)) + text
+                out += struct.pack('<H', len(text)) + text
     return out + done(0x10, len(found))
 
 
@@ -79,7 +83,7 @@ class Handler(socketserver.StreamRequestHandler):
                 ack = b'\x01\x74\x00\x00\x04' + b_varchar('sqlserver.py') + b'\x10\x00\x00\x00'
                 env = b'\x07\x05' + COLLATION + b'\x00'
                 self.send(struct.pack('<BH', 0xAD, len(ack)) + ack + struct.pack('<BH', 0xE3, len(env)) + env
-                          + struct.pack('<BHHQ', 0xFD, 0, 0, 0))
+                          + done(token=0xFD))
             elif kind == 0x03:
                 self.send(self.rpc(Reader(message)))
             message = b''

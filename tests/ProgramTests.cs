@@ -21,8 +21,9 @@ namespace PurgeMessages.Tests
         public ProgramTests()
         {
             var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "stubs", "sqlserver.py"))) root = Path.GetDirectoryName(root);
-            server = Process.Start("python3", new[] { Path.Combine(root, "stubs", "sqlserver.py"), dbFile });
+            string stub;
+            while (!File.Exists(stub = Path.Combine(root, "stubs", "sqlserver.py"))) root = Path.GetDirectoryName(root);
+            server = Process.Start("python3", new[] { stub, dbFile });
             for (var tries = 0; ; tries++)
             {
                 try { new TcpClient("127.0.0.1", 1433).Dispose(); return; }
