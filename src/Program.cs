@@ -29,9 +29,9 @@ namespace PurgeMessages
             {
                 var success = false;
                 var days = 0;
-                // A non-numeric or missing argument only prints the usage text and touches no
-                // data.
-                success = Int32.TryParse(args[0], out days);
+                // A non-numeric, negative or missing argument only prints the usage text and
+                // touches no data.
+                success = Int32.TryParse(args[0], out days) && days >= 0;
                 if (success)
                 {
                     SqlCommand cmd = thisConnection.CreateCommand();

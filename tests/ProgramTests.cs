@@ -84,12 +84,13 @@ namespace PurgeMessages.Tests
         }
 
         [Fact]
-        public void MissingOrNonNumericDaysPrintUsageAndTouchNoData()
+        public void MissingNonNumericOrNegativeDaysPrintUsageAndTouchNoData()
         {
             Insert(1, DateTime.Today.AddDays(-30));
 
             Assert.Contains(Usage, Run());
             Assert.Contains(Usage, Run("abc"));
+            Assert.Contains(Usage, Run("-1"));
             Assert.Equal(new List<long> { 1 }, Remaining());
         }
     }
