@@ -58,9 +58,9 @@ namespace PurgeMessages
                         Console.WriteLine("Deleting Message [{0}]", row["xMessageID"].ToString());
                         Log.DebugFormat("Deleting Message [{0}]", row["xMessageID"].ToString());
                         // Delete errors are caught and logged inside PermanentlyDelete, so one
-                        // failed message does not stop the loop.
-                        PermanentlyDelete(row["xMessageID"].ToString(), row["xUserMsgID"].ToString());
-                        purgeCount++;
+                        // failed message does not stop the loop, and is not counted as purged.
+                        if (PermanentlyDelete(row["xMessageID"].ToString(), row["xUserMsgID"].ToString()))
+                            purgeCount++;
                     }
                     Console.WriteLine("Purged {0}/{1} messages", purgeCount, dt.Rows.Count);
                     Log.InfoFormat("Purged {0}/{1} messages", purgeCount, dt.Rows.Count);
@@ -110,7 +110,8 @@ namespace PurgeMessages
         /// </summary>
         /// <param name="xMessageID">Message ID</param>
         /// <param name="xUserMsgID">User message ID</param>
-        static void PermanentlyDelete(string xMessageID, string xUserMsgID)  
+        /// <returns>False when the procedure failed</returns>
+        static bool PermanentlyDelete(string xMessageID, string xUserMsgID)  
         {
             SqlCommand cmd = thisConnection.CreateCommand();
             cmd.CommandText = "fxsp_Purge_exe_byMsg";
@@ -133,11 +134,13 @@ namespace PurgeMessages
                 thisConnection.Open();
                 cmd.ExecuteNonQuery();
                 Console.WriteLine(retVal.Value.ToString());
+                return true;
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Error Purging Message: {0}", ex.Message);
                 Log.ErrorFormat("Error Purging Message: {0}", ex.Message);
+                return false;
             }
             finally
             {
